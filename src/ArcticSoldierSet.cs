@@ -273,7 +273,7 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
         {
             return;
         }
-        var pouch = __instance.MerchantPouch as MerchantPouch;
+        var pouch = __instance.MerchantPouch;
         var host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host)
         {
@@ -340,7 +340,7 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
             }
             // -1, the lowest value the range allows, becomes null and keeps the original stat. NaN
             // falls back to the default, e.g. ColdWeatherDefense becomes 100.
-            return value >= 0f ? value : (float?)null;
+            return value >= 0f ? value : null;
         }
     }
 }
