@@ -49,14 +49,12 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
 
         var harmony = new Harmony(PluginId);
 
-        var instantiate = new[] { "InstantiateVisuals", "InstantiateSpecialVisuals" };
-        foreach (var name in instantiate)
+        foreach (var name in new[] { "InstantiateVisuals", "InstantiateSpecialVisuals" })
         {
             harmony.Patch(AccessTools.Method(typeof(ItemManager), name, new[] { typeof(Item) }), postfix: new HarmonyMethod(typeof(ArcticSoldierSet), "FinishInstance"));
         }
 
-        var put = new[] { "Internal_PutBackVisual", "Internal_PutBackSpecialVisual" };
-        foreach (var name in put)
+        foreach (var name in new[] { "Internal_PutBackVisual", "Internal_PutBackSpecialVisual" })
         {
             harmony.Patch(AccessTools.Method(typeof(ItemManager), name, new[] { typeof(int), typeof(Transform) }), prefix: new HarmonyMethod(typeof(ArcticSoldierSet), "KeepVisualInOwnPool"));
         }
@@ -200,8 +198,7 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
         {
             return false;
         }
-        string holderUid = (string)merchant.HolderUID;
-        return holderUid == LoudHammerId;
+        return (string)merchant.HolderUID == LoudHammerId;
     }
 
     private static void SetLoudHammerPrice(Item __instance, Character __0, Merchant __1, bool __2, ref int __result)
