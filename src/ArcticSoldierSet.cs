@@ -76,7 +76,7 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
     {
         // The 2x2 size is only a starting size, since LoadImage replaces it with the decoded
         // image's size.
-        Texture2D value = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+        Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, true)
         {
             name = resource,
             anisoLevel = 4
@@ -87,12 +87,12 @@ public sealed class ArcticSoldierSet : BaseUnityPlugin
             stream.CopyTo(memory);
             // The final argument marks the texture non-readable after upload, so its pixels cannot
             // be read back from script.
-            if (!ImageConversion.LoadImage(value, memory.ToArray(), true))
+            if (!ImageConversion.LoadImage(texture, memory.ToArray(), true))
             {
                 throw new InvalidDataException("Could not decode " + resource);
             }
         }
-        return value;
+        return texture;
     }
 
     /// <summary>
